@@ -1,0 +1,13 @@
+using System.Windows.Forms;
+using Order = TradeMagic.Cbi.Order;
+
+namespace PelneRio
+{
+		public enum TSOrderOption 
+		{
+			None,
+			Filled,
+			Active,
+			Canceled
+		}
+}

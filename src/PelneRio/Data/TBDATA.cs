@@ -1,0 +1,52 @@
+using System.Security;
+using System.Security.Permissions;
+using System.Security.Principal;
+using System.Data.SqlClient;
+using System.IO;
+using System.Xml.XPath;
+using System.Timers;
+using System.Windows.Forms;
+using TradeMagic.Cbi;
+using TradeMagic;
+using Order = TradeMagic.Cbi.Order;
+using TradeMagic.Configuration;
+using TradeMagic.IO;
+using TradeMagic.IO.Providers.Keys;
+using TradeMagic.Data;
+
+
+namespace PelneRio
+{
+    #region OrderSource
+    ///<summary>
+    ///The source of an Order
+    ///</summary>
+    public enum OrderSource
+    {
+        ///<summary>
+        /// Unspecified
+        ///</summary>
+        Unknown = 0,
+        /// <summary>
+        /// Email
+        /// </summary>
+        Email = 1,
+        /// <summary>
+        /// File
+        /// </summary>
+        File = 2,
+        /// <summary>
+        /// Collective 2
+        /// </summary>
+        Collective2 = 3,
+        /// <summary>
+        /// TradeStation 2000
+        /// </summary>
+        TradeStation2000 = 4,
+        /// <summary>
+        /// TradeStation 8
+        /// </summary>
+        TradeStation8 = 5,
+    }
+    #endregion
+}

@@ -1,0 +1,9 @@
+using TradeMagic.Cbi;
+
+namespace PelneRio
+{
+	/// <summary>
+	/// ErrorEvent delegate
+	/// </summary>
+	public delegate void ErrorEventHandler(object sender, ErrorEventArgs e);
+}

@@ -1,0 +1,9 @@
+using TradeMagic.Cbi;
+
+namespace PelneRio
+{
+	/// <summary>
+	/// LoginEvent delegate
+	/// </summary>
+	public delegate void LoginEventHandler(object sender, LoginEventArgs e);
+}

@@ -1,0 +1,7 @@
+namespace PelneRio
+{
+	/// <summary>
+	/// OrderQueueEvent delegate
+	/// </summary>
+	public delegate void OrderQueueEventHandler(object sender, OrderQueueEventArgs e);
+}
