@@ -14,6 +14,8 @@ namespace PelneRio {
 			if (order == null) this.order = new OrderParser("");
 			else this.order = order;
 		}
+		public ErrorEventArgs(object sender, ErrorCode e, string msg) : this(sender, e, msg, null) {
+		}
 		public ErrorCode ErrorCode {
 			get {return errorCode;}
 		}

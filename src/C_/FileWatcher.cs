@@ -97,7 +97,7 @@ namespace PelneRio {
 					lastFileEvent = DateTime.Now;
 					ThreadPool.QueueUserWorkItem(new WaitCallback(this.QueueAdd), fileEvent);
 				} else {
-					if (connection.ConnectionStatusId == ConnectionStatusId.Authenticated) {
+					if (connection.ConnectionStatusId == ConnectionStatusId.Connected) {
 						ThreadPool.QueueUserWorkItem(new WaitCallback(this.QueueRead));
 					} 
 					// just incase we miss it
@@ -111,7 +111,7 @@ namespace PelneRio {
 
 			StreamReader destReader = null;
 			try {
-				destReader = new StreamReader(Globals.Settings.FileWatcherPath + "\\" + fileEvent.Name);
+				destReader = new StreamReader(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
 				while ((destLine = destReader.ReadLine()) != null) {
 					OrderParser o = new OrderParser(destLine);
 					if (Globals.Settings.LogLevel > 1)
@@ -127,19 +127,19 @@ namespace PelneRio {
 				if (destReader != null) {
 					destReader.Close();
 					try {
-						File.Delete(Globals.Settings.FileWatcherPath + "\\" + fileEvent.Name);
+						File.Delete(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
 					} catch(Exception ex) {
 						object[] eventArgs = {new ErrorEventArgs(this, ErrorCode.Critical, "File deletion error: " + ex.Message, null)};
 						synchronizeInvoke.AsyncInvoke(Globals.errorDelegate, eventArgs);
 					}
-					if (connection.ConnectionStatusId == ConnectionStatusId.Authenticated) {	// read the orders as soon as they are added
+					if (connection.ConnectionStatusId == ConnectionStatusId.Connected) {	// read the orders as soon as they are added
 						QueueRead(null);
 					} 
 				}
 			}
 		}
 		private void QueueRead(object e) {
-			if (!Globals.Settings.AutoTrade || connection.ConnectionStatusId != ConnectionStatusId.Authenticated) return;
+			if (!Globals.Settings.AutoTrade || connection.ConnectionStatusId != ConnectionStatusId.Connected) return;
 			while (Globals.OrdersQueued.Count > 0) {
 				OrderParser o = (OrderParser)Globals.OrdersQueued.Dequeue();
 				object[] eventArgs = {new OrderQueueEventArgs(this, QueueAction.Remove, o)};
@@ -158,7 +158,7 @@ namespace PelneRio {
 			string[] files = Directory.GetFiles(watchDir, "*.tb");
 			foreach(string f in files) {
 				WaitForChangedResult fileEvent = new WaitForChangedResult();
-				fileEvent.Name = f.Replace(watchDir + "\\", "");
+				fileEvent.Name = System.IO.Path.GetFileName(f);
 				ThreadPool.QueueUserWorkItem(new WaitCallback(this.QueueAdd), fileEvent);
 			}
 		}

@@ -268,7 +268,7 @@ namespace PelneRio
            	String endPoint = "http://" + this.redirectIP + ":" + this.redirectPort;
             String endPointUrl = endPoint +
 						"?cmd=" + "latestsigs"+
-						"?session=" + sessionId +
+						"&session=" + sessionId +
 						"&h=" + host;
             
             if (Globals.Settings.LogLevel > 2)
@@ -855,12 +855,14 @@ namespace PelneRio
 				if (Globals.Settings.LogLevel > 1)
 					Trace.WriteLine("Processing new Collective2 order: " + order.ToString());
 				
-				Globals.OrdersQueued.Enqueue(order);
-				object[] parms = new object[] {
-							new OrderQueueEventArgs(this, QueueAction.Add, order)};
-                invoker.AsyncInvoke(Globals.orderQueueDelegate, parms);
-                
-				if (Globals.Settings.AutoTrade && connection.ConnectionStatusId != ConnectionStatusId.Synchronizing)
+				if (!Globals.Settings.AutoTrade || connection.ConnectionStatusId != ConnectionStatusId.Connected)
+				{
+					Globals.OrdersQueued.Enqueue(order);
+					object[] parms = new object[] {
+								new OrderQueueEventArgs(this, QueueAction.Add, order)};
+					invoker.AsyncInvoke(Globals.orderQueueDelegate, parms);
+				}
+				else
 				{
 					OrderValidator orderValidator = new OrderValidator(order, this.connection);
 					if (orderValidator.ErrorMessage.Length > 0)

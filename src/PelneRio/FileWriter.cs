@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Xml;
@@ -120,6 +121,7 @@ namespace PelneRio
 		}
 
 		
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void AppendToFile(object e)
 		{
 			FileParams fileParams = (FileParams)e;
@@ -128,11 +130,11 @@ namespace PelneRio
 			try
 			{
 				if (fileParams.FileType == FileType.Accounts)
-					fileName = Globals.Settings.FileWatcherPath + @"\" + fileParams.FileType.ToString(CultureInfo.InvariantCulture) + ".csv";  
+					fileName = Path.Combine(Globals.Settings.FileWatcherPath, fileParams.FileType.ToString(CultureInfo.InvariantCulture) + ".csv");  
 				else if (fileParams.FileType == FileType.InvalidOrders)
-					fileName = Globals.Settings.FileWatcherPath + @"\" + fileParams.FileType.ToString(CultureInfo.InvariantCulture) + ".csv";  
+					fileName = Path.Combine(Globals.Settings.FileWatcherPath, fileParams.FileType.ToString(CultureInfo.InvariantCulture) + ".csv");  
 				else
-					fileName = Globals.Settings.FileWatcherPath + @"\" + fileParams.Account.Name + "." + fileParams.FileType.ToString(CultureInfo.InvariantCulture) + ".csv";
+					fileName = Path.Combine(Globals.Settings.FileWatcherPath, fileParams.Account.Name + "." + fileParams.FileType.ToString(CultureInfo.InvariantCulture) + ".csv");
 				
 				if (fileParams.OverWrite)
 					sw = new StreamWriter(fileName, false);
@@ -195,13 +197,13 @@ namespace PelneRio
 			}
 			
 			FileParams fileParams = new FileParams(FileType.Orders, account, sb.ToString(), true);
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+			AppendToFile(fileParams);
 		}
 		
 		private void CreateStatisticsFile(Account account)
 		{	
 			FileParams fileParams = new FileParams(FileType.Statistics, account, AccountStats(account), true);
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+			AppendToFile(fileParams);
 		}
 		
 		private void CreateAccountList()
@@ -220,7 +222,7 @@ namespace PelneRio
 			}
 			
 			FileParams fileParams = new FileParams(FileType.Accounts, null, sb.ToString(), true);
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+			AppendToFile(fileParams);
 		}
 		
 		private void CreatePositionsFile(Account account)
@@ -252,7 +254,7 @@ namespace PelneRio
 			}
 			
 			FileParams fileParams = new FileParams(FileType.Positions, account, sb.ToString(), true);
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+			AppendToFile(fileParams);
 		}
 		
 		private void UpdateExecutions(Account account, Execution execution)
@@ -284,7 +286,7 @@ namespace PelneRio
 			}
 						
 			if (fileParams.Text.Length > 0)
-				ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+				AppendToFile(fileParams);
 		}
 		
 		private string ExecutionText(Execution execution)
@@ -363,7 +365,7 @@ namespace PelneRio
 			sb.Append(account.Name);
 			sb.Append(",");
 			
-			accountItemType = connection.AccountItemTypes[AccountItemTypeId.Cash];
+			accountItemType = connection.AccountItemTypes[AccountItemTypeId.CashBalance];
 			sb.Append(accountItemType!=null?account.GetItem(accountItemType,currency).Value:0);
 			
 			sb.Append(",");
@@ -379,7 +381,7 @@ namespace PelneRio
 			sb.Append(accountItemType!=null?account.GetItem(accountItemType,currency).Value:0);
 			
 			sb.Append(",");
-			accountItemType = connection.AccountItemTypes[AccountItemTypeId.RealizedPnL];
+			accountItemType = connection.AccountItemTypes[AccountItemTypeId.RealizedProfitLoss];
 			sb.Append(accountItemType!=null?account.GetItem(accountItemType,currency).Value:0);
 			
 			sb.Append(",");
@@ -391,11 +393,11 @@ namespace PelneRio
 			sb.Append(accountItemType!=null?account.GetItem(accountItemType,currency).Value:0);
 
 			sb.Append(",");
-			accountItemType = connection.AccountItemTypes[AccountItemTypeId.MaintMargin];
+			accountItemType = connection.AccountItemTypes[AccountItemTypeId.MaintenanceMargin];
 			sb.Append(accountItemType!=null?account.GetItem(accountItemType,currency).Value:0);
 			
 			sb.Append(",");
-			accountItemType = connection.AccountItemTypes[AccountItemTypeId.MaintMarginOvernight];
+			accountItemType = connection.AccountItemTypes[AccountItemTypeId.MaintenanceMarginOvernight];
 			sb.Append(accountItemType!=null?account.GetItem(accountItemType,currency).Value:0);
 			
 			return sb.ToString();
@@ -489,7 +491,7 @@ namespace PelneRio
             }
 
             FileParams fileParams = new FileParams(FileType.InvalidOrders, null, sb.ToString(), true);
-            ThreadPool.QueueUserWorkItem(new WaitCallback(AppendToFile), fileParams);
+            AppendToFile(fileParams);
 		}
 
 		private void Globals_Error(object sender, ErrorEventArgs e)
@@ -500,7 +502,7 @@ namespace PelneRio
 			invalidOrders.Add(e);
 			
 			FileParams fileParams = new FileParams(FileType.InvalidOrders, null, InvalidOrderText(e), false); 
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+			AppendToFile(fileParams);
 		}
 	}
 }

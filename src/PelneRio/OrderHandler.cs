@@ -828,10 +828,10 @@ namespace PelneRio
           foreach(Order order in validator.Account.Orders) 
           {
             // skip orders that are finished or already being cancelled //
-            if(order.OrderState.Id != OrderStateId.cancel
-              && order.OrderState.Id != OrderStateId.filled
-              && order.OrderState.Id != OrderStateId.rejected
-              && order.OrderState.Id != OrderStateId.pendingCancel) 
+            if(order.OrderState.Id != OrderStateId.Cancelled
+              && order.OrderState.Id != OrderStateId.Filled
+              && order.OrderState.Id != OrderStateId.Rejected
+              && order.OrderState.Id != OrderStateId.PendingCancel) 
             {
               // append systemname to customText if not defined already //
               XmlText text = new XmlText(order.CustomText);
@@ -898,7 +898,7 @@ namespace PelneRio
 
               Order order = validator.Account.CreateOrder(position.Symbol, action, 
                 OrderTypeId.Market, tif.Id, position.Quantity, 0, 0, genToken,
-                validator.Account.Connection.OrderStates[OrderStateId.initialized],
+                validator.Account.Connection.OrderStates[OrderStateId.Initialized],
                 "", "", null, null);
 
               if(order != null) 
@@ -1164,7 +1164,7 @@ namespace PelneRio
     {
       if(Globals.Settings.LogLevel > 1) 
       {
-        if(e.OrderState.Id == OrderStateId.rejected || e.OrderState.Id == OrderStateId.cancel) 
+        if(e.OrderState.Id == OrderStateId.Rejected || e.OrderState.Id == OrderStateId.Cancelled) 
         {
           Trace.WriteLine("Order " + e.OrderState.Name + ": " + new OrderParser(e.Order).ToString() + ", Reason: " + e.NativeError);
         } 
@@ -1179,8 +1179,8 @@ namespace PelneRio
         return;
 
       // depending upon OrderStateId, generate correct email //
-      if(e.OrderState.Id != OrderStateId.accepted && e.OrderState.Id != OrderStateId.rejected
-        && e.OrderState.Id != OrderStateId.cancel)
+      if(e.OrderState.Id != OrderStateId.Accepted && e.OrderState.Id != OrderStateId.Rejected
+        && e.OrderState.Id != OrderStateId.Cancelled)
         return;
 
       ThreadPool.QueueUserWorkItem(new WaitCallback(SendOrderStatusReport), e);
@@ -1199,13 +1199,13 @@ namespace PelneRio
       // pause to allow other status events to be processed //
       Thread.Sleep(1000);
 
-      if(e.Account.Connection.Options.Provider.Id == ProviderTypeId.InteractiveBroker && e.Account.IsSimulation == false)
+      if(e.Account.Connection.Options.Provider.Id == ProviderTypeId.InteractiveBrokers && e.Account.IsSimulation == false)
       {
         currency = e.Account.Currencies[((IBOptions)e.Account.Connection.Options).BaseCurrency];
       } 
       else 
       {
-        currency = e.Account.Currencies[CurrencyId.USD];
+        currency = e.Account.Currencies[CurrencyId.USDollar];
       }
 
       StringBuilder text = new StringBuilder();
@@ -1327,9 +1327,9 @@ namespace PelneRio
       e.Account.Orders.CopyTo(working_, 0);
       for(int i = 0; i < working_.GetLength(0); i++) 
       {
-        if(working_[i].OrderState.Id != OrderStateId.cancel && working_[i].OrderState.Id != OrderStateId.filled
-          && working_[i].OrderState.Id != OrderStateId.pendingCancel && working_[i].OrderState.Id != OrderStateId.rejected
-          && working_[i].OrderState.Id != OrderStateId.working) 
+        if(working_[i].OrderState.Id != OrderStateId.Cancelled && working_[i].OrderState.Id != OrderStateId.Filled
+          && working_[i].OrderState.Id != OrderStateId.PendingCancel && working_[i].OrderState.Id != OrderStateId.Rejected
+          && working_[i].OrderState.Id != OrderStateId.Working) 
         {
           working++;
         }
@@ -1341,56 +1341,56 @@ namespace PelneRio
 
       text.Append("Cash:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Cash:".Length);
-      type = AccountItemType.All[AccountItemTypeId.cashBalance];
+      type = AccountItemType.All[AccountItemTypeId.CashBalance];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Buying Power:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Buying Power:".Length);
-      type = AccountItemType.All[AccountItemTypeId.buyingPower];
+      type = AccountItemType.All[AccountItemTypeId.BuyingPower];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Net Liquidation:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Net Liquidation:".Length);
-      type = AccountItemType.All[AccountItemTypeId.netLiquidation];
+      type = AccountItemType.All[AccountItemTypeId.NetLiquidation];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Initial Margin:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Initial Margin:".Length);
-      type = AccountItemType.All[AccountItemTypeId.initialMargin];
+      type = AccountItemType.All[AccountItemTypeId.InitialMargin];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Initial Margin Overnight:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Initial Margin Overnight:".Length);
-      type = AccountItemType.All[AccountItemTypeId.initialMarginOvernight];
+      type = AccountItemType.All[AccountItemTypeId.InitialMarginOvernight];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Maintenance Margin:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Maintenance Margin:".Length);
-      type = AccountItemType.All[AccountItemTypeId.maintenanceMargin];
+      type = AccountItemType.All[AccountItemTypeId.MaintenanceMargin];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Maintenance Margin Overnight:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Maintenance Margin Overnight:".Length);
-      type = AccountItemType.All[AccountItemTypeId.maintenanceMarginOvernight];
+      type = AccountItemType.All[AccountItemTypeId.MaintenanceMarginOvernight];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
 
       text.Append("Realized Profit/Loss:");
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Realized Profit/Loss:".Length);
-      type = AccountItemType.All[AccountItemTypeId.realizedProfitLoss];
+      type = AccountItemType.All[AccountItemTypeId.RealizedProfitLoss];
       text.Append(currency.Sign);
       text.Append(type != null ? e.Account.GetItem(type, currency).Value : 0);
       text.Append(CRLF);
@@ -1417,15 +1417,15 @@ namespace PelneRio
       string subject = "PelneRio Order Report";
 
       // order accepted, rejected, or canceled //
-      if(e.OrderState.Id == OrderStateId.accepted) 
+      if(e.OrderState.Id == OrderStateId.Accepted) 
       {
         message.Append("\n" + "This order has been accepted by the broker." + "\n" + CRLF);
       } 
-      else if (e.OrderState.Id == OrderStateId.rejected) 
+      else if (e.OrderState.Id == OrderStateId.Rejected) 
       {
         message.Append("\n" + "This order has been rejected by the broker." + "\n" + CRLF);
       } 
-      else if (e.OrderState.Id == OrderStateId.cancel) 
+      else if (e.OrderState.Id == OrderStateId.Cancelled) 
       {
         message.Append("\n" + "This order has been cancelled." + "\n" + CRLF);
       }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections;
+
 namespace PelneRio
 {
 	/// <summary>
@@ -35,4 +38,81 @@ namespace PelneRio
 		/// </summary>
 		SendOnClose = 7}
 	;
+
+	/// <summary>
+	/// A command that an order line's first field names
+	/// </summary>
+	public sealed class CommandType
+	{
+		private CommandTypeId id;
+		private static CommandTypeDictionary all = null;
+
+		internal CommandType(CommandTypeId id)
+		{
+			this.id = id;
+		}
+
+		/// <summary>
+		/// Get a collection of all commands
+		/// </summary>
+		public static CommandTypeDictionary All
+		{
+			get
+			{
+				if(all == null)
+				{
+					all = new CommandTypeDictionary();
+					foreach(CommandTypeId id in Enum.GetValues(typeof(CommandTypeId)))
+					{
+						all.Add(new CommandType(id));
+					}
+				}
+				return all;
+			}
+		}
+
+		/// <summary>
+		/// Get the command id
+		/// </summary>
+		public CommandTypeId Id
+		{
+			get
+			{
+				return this.id;
+			}
+		}
+
+		/// <summary>
+		/// Get the command's name, as an order line writes it
+		/// </summary>
+		public string Name
+		{
+			get
+			{
+				return this.id.ToString();
+			}
+		}
+	}
+
+	/// <summary>
+	/// A dictionary of CommandType
+	/// </summary>
+	public sealed class CommandTypeDictionary : DictionaryBase
+	{
+		internal void Add(CommandType commandType)
+		{
+			base.Dictionary[commandType.Id] = commandType;
+		}
+
+		/// <summary>
+		/// Get all values as a collection
+		/// </summary>
+		public ICollection Values
+		{
+			get
+			{
+				return base.Dictionary.Values;
+			}
+		}
+	}
 }

@@ -107,8 +107,6 @@ namespace PelneRio
 			client.Disconnect();
 			client = null;
 
-			ProcessOrder(null);
-
 			smtp.Enabled = running;
 			test = false;
 

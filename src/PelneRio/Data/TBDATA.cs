@@ -9,10 +9,6 @@ using System.Windows.Forms;
 using TradeMagic.Cbi;
 using TradeMagic;
 using Order = TradeMagic.Cbi.Order;
-using TradeMagic.Configuration;
-using TradeMagic.IO;
-using TradeMagic.IO.Providers.Keys;
-using TradeMagic.Data;
 
 
 namespace PelneRio

@@ -413,7 +413,7 @@ namespace PelneRio
         line.Append(qty.ToString(CultureInfo.CurrentCulture) + comma);
         line.Append(symbol.FullName.ToUpper(CultureInfo.CurrentCulture));
 
-        if (exchange.Id != ExchangeId.Default)
+        if (exchange.Id != ExchangeId.DefaultExchange)
           line.Append(" on " + exchange.Name + comma);
         else
           line.Append(comma);

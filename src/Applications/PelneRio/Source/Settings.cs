@@ -45,7 +45,7 @@ namespace PelneRio
 			if (Application.ExecutablePath.ToLower().IndexOf("devenv.exe") > -1) return;
 
 			// If file doesn't exist, create a blank one
-			if ( ! File.Exists(Globals.InstallDir + @"\TradeBullet.xml"))
+			if ( ! File.Exists(Path.Combine(Globals.InstallDir, "TradeBullet.xml")))
 			{
 				try
 				{
@@ -59,7 +59,7 @@ namespace PelneRio
 					document.InsertBefore(document.CreateXmlDeclaration("1.0", "utf-8", null), document.DocumentElement);
 
 					// Save xml
-					document.Save(Globals.InstallDir + @"\TradeBullet.xml");
+					document.Save(Path.Combine(Globals.InstallDir, "TradeBullet.xml"));
 				}
 				catch (XmlException e)
 				{
@@ -913,7 +913,7 @@ namespace PelneRio
 				{
 					// Open stream
 					XmlDocument document = new XmlDocument();
-					XmlTextReader reader = new XmlTextReader(Globals.InstallDir + @"\TradeBullet.xml");
+					XmlTextReader reader = new XmlTextReader(Path.Combine(Globals.InstallDir, "TradeBullet.xml"));
 					reader.XmlResolver = null;
 					document.Load(reader);
 					reader.Close();
@@ -935,7 +935,7 @@ namespace PelneRio
 					}
 					
 					// Save xml
-					document.Save(Globals.InstallDir + @"\TradeBullet.xml");
+					document.Save(Path.Combine(Globals.InstallDir, "TradeBullet.xml"));
 				}
 				catch (XmlException e)
 				{
@@ -949,7 +949,7 @@ namespace PelneRio
 				{
 					// Open stream
 					XmlDocument document = new XmlDocument();
-					XmlTextReader reader = new XmlTextReader(Globals.InstallDir + @"\TradeBullet.xml");
+					XmlTextReader reader = new XmlTextReader(Path.Combine(Globals.InstallDir, "TradeBullet.xml"));
 					reader.XmlResolver = null;
 					document.Load(reader);
 					reader.Close();

@@ -23,6 +23,7 @@ namespace PelneRio.Mail.Smtp {
 				reader = new StreamReader(stream);
 				writer = new StreamWriter(stream);
 				dataWriter = new StreamWriter(stream);
+				writer.NewLine = "\r\n";
 				writer.AutoFlush = true;
 				dataWriter.AutoFlush = true;
 				return true;
@@ -52,7 +53,9 @@ namespace PelneRio.Mail.Smtp {
 						return false;
 					}
 				}
-				if (! respStr.StartsWith(resp)) {
+				while (respStr != null && respStr.Length > 3 && respStr[3] == '-')
+					respStr = reader.ReadLine();
+				if (respStr == null || ! respStr.StartsWith(resp)) {
 					err = new Exception("Invalid command response:\n" + respStr);
 					return false;
 				}
