@@ -211,7 +211,8 @@ namespace PelneRio.Tests
 					writer.WriteLine(command);
 					reader.ReadLine();
 				}
-				writer.Write(message.Replace("\r\n", "\n").Replace("\n", "\r\n") + "\r\n.\r\n");
+				string text = message.Replace("\r\n", "\n").Replace("\n", "\r\n");
+				writer.Write(text + (text.EndsWith("\r\n") ? "" : "\r\n") + ".\r\n");
 				Assert.StartsWith("250", reader.ReadLine());
 				writer.WriteLine("QUIT");
 			}

@@ -10,7 +10,7 @@ from aiosmtpd.smtp import AuthResult
 
 
 def authenticate(server, session, envelope, mechanism, data):
-    return AuthResult(success=data.login == b"orders" and data.password == b"secret")
+    return AuthResult(success=data.login == b"orders" and data.password == b"secret", handled=False)
 
 
 controller = Controller(Mailbox(sys.argv[1]), hostname="127.0.0.2", port=2525,
