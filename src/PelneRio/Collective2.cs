@@ -108,7 +108,7 @@ namespace PelneRio
 			{
              	WebRequest request = WebRequest.Create(new Uri(endPointUrl));
                 request.Timeout = 1000;
-                request.BeginGetResponse(null, null);
+                request.BeginGetResponse(new AsyncCallback(closeCallBack), request);
             }
             catch (Exception ex)
             {
@@ -243,6 +243,18 @@ namespace PelneRio
 				handleMessage(doc);
 			}
         }
+
+		private void closeCallBack(IAsyncResult result)
+		{
+			// end the request so that its connection is free for the next one
+			try
+			{
+				((WebRequest)result.AsyncState).EndGetResponse(result).Close();
+			}
+			catch (WebException)
+			{
+			}
+		}
         #endregion
         
         #region Timer Elapsed
@@ -310,7 +322,7 @@ namespace PelneRio
                 
              	WebRequest request = WebRequest.Create(endPointUrl);
                 request.Timeout = 3000;
-                request.BeginGetResponse(null,null);
+                request.BeginGetResponse(new AsyncCallback(closeCallBack), request);
             }
             catch (Exception ex)
             {
@@ -336,7 +348,7 @@ namespace PelneRio
                 
              	WebRequest request = WebRequest.Create(endPointUrl);
                 request.Timeout = 3000;
-                request.BeginGetResponse(null,null);
+                request.BeginGetResponse(new AsyncCallback(closeCallBack), request);
             }
             catch (Exception ex)
             {
@@ -362,7 +374,7 @@ namespace PelneRio
                 
              	WebRequest request = WebRequest.Create(endPointUrl);
                 request.Timeout = 3000;
-                request.BeginGetResponse(null,null);
+                request.BeginGetResponse(new AsyncCallback(closeCallBack), request);
             }
             catch (Exception ex)
             {
@@ -388,7 +400,7 @@ namespace PelneRio
                 
              	WebRequest request = WebRequest.Create(endPointUrl);
                 request.Timeout = 3000;
-                request.BeginGetResponse(null,null);
+                request.BeginGetResponse(new AsyncCallback(closeCallBack), request);
             }
             catch (Exception ex)
             {

@@ -195,11 +195,17 @@ namespace PelneRio.Tests
 		}
 
 		/// <summary>
-		/// Sends a message as it is to the test mailbox (the SMTP server the mail servers' script starts).
+		/// Sends a message as it is to the test mailbox (the SMTP server the mail servers' script starts on 127.0.0.2),
+		/// or to PelneRio's own SMTP server (127.0.0.1).
 		/// </summary>
 		public static void SendMail(string message)
 		{
-			using (TcpClient client = new TcpClient("127.0.0.2", 2525))
+			SendMail("127.0.0.2", message);
+		}
+
+		public static void SendMail(string host, string message)
+		{
+			using (TcpClient client = new TcpClient(host, 2525))
 			{
 				StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII);
 				StreamWriter writer = new StreamWriter(client.GetStream(), Encoding.ASCII);
