@@ -108,8 +108,8 @@ namespace PelneRio.Tests
 			WriteSignals(Signal("5003", "BTO", "C2LATER", "", "", "stock", "Limit", "11"));
 			Assert.NotNull(program.ProcessedOrder("5003"));
 			int orders = 0;
-			foreach (Order order in stock.Account.Orders)
-				if (order.Token == "5001")
+			foreach (OrderValidator validator in program.Processed.ToArray())
+				if (validator.OrderParser.OrderId == "5001" && validator.Order != null)
 					orders++;
 			Assert.Equal(1, orders);
 		}
