@@ -16,6 +16,7 @@ namespace PelneRio
    public class Globals
    {
       private static Settings settings = null;
+      private static readonly object settingsLock = new object();
       private static readonly byte[] cipherSalt = Encoding.ASCII.GetBytes("TradeBullet.xml");
 
       /// <summary>
@@ -84,7 +85,7 @@ namespace PelneRio
       {
          get
          {
-            lock(cipherSalt)
+            lock(settingsLock)
             {
                if(settings == null)
                {

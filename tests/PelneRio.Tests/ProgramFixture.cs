@@ -230,17 +230,12 @@ namespace PelneRio.Tests
 		public static string MailWith(params string[] texts)
 		{
 			string found = null;
-			string mailbox = Environment.GetEnvironmentVariable("PELNERIO_MAILDIR");
 			WaitFor(delegate
 			{
-				foreach (string folder in new string[] { "new", "cur" })
+				foreach (string mail in Mails())
 				{
-					foreach (string file in Directory.GetFiles(Path.Combine(mailbox, folder)))
-					{
-						string text = File.ReadAllText(file);
-						if (Array.TrueForAll(texts, delegate(string lookedFor) { return text.IndexOf(lookedFor) > -1; }))
-							found = text;
-					}
+					if (Array.TrueForAll(texts, delegate(string lookedFor) { return mail.IndexOf(lookedFor) > -1; }))
+						found = mail;
 				}
 				return found != null;
 			});
@@ -252,16 +247,34 @@ namespace PelneRio.Tests
 		/// </summary>
 		public static bool MailboxHolds(string text)
 		{
+			foreach (string mail in Mails())
+			{
+				if (mail.IndexOf(text) > -1)
+					return true;
+			}
+			return false;
+		}
+
+		// The texts of the messages in the test mailbox (the Maildir that tests/run.sh names).
+		private static ArrayList Mails()
+		{
+			ArrayList mails = new ArrayList();
 			string mailbox = Environment.GetEnvironmentVariable("PELNERIO_MAILDIR");
 			foreach (string folder in new string[] { "new", "cur" })
 			{
 				foreach (string file in Directory.GetFiles(Path.Combine(mailbox, folder)))
 				{
-					if (File.ReadAllText(file).IndexOf(text) > -1)
-						return true;
+					try
+					{
+						mails.Add(File.ReadAllText(file));
+					}
+					catch (FileNotFoundException)
+					{
+						// dovecot moved it from new to cur, where the next folder finds it
+					}
 				}
 			}
-			return false;
+			return mails;
 		}
 	}
 
