@@ -72,8 +72,8 @@ namespace PelneRio
         	
             String endPointUrl = "http://www.collective2.com:7777?" +
 						"cmd=" + "login" +
-						"&e=" + Globals.Settings.Collective2Login +
-						"&p=" + Globals.Settings.Collective2Password +
+						"&e=" + Uri.EscapeDataString(Globals.Settings.Collective2Login) +
+						"&p=" + Uri.EscapeDataString(Globals.Settings.Collective2Password) +
 						"&h=" + host +
 						"&client=" + "pelnerio" +
 						"&protoversion=" + "1";
@@ -149,10 +149,9 @@ namespace PelneRio
 			try
 			{
 				WebRequest req = (WebRequest)asynchronousResult.AsyncState;
-				HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(asynchronousResult);
-
-				String responseString = new System.IO.StreamReader(response.GetResponseStream(), Encoding.ASCII).ReadToEnd();
-				response.Close();
+				String responseString;
+				using (HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(asynchronousResult))
+					responseString = new System.IO.StreamReader(response.GetResponseStream(), Encoding.ASCII).ReadToEnd();
 
 				doc = new XmlDocument();
 				XmlTextReader reader = new XmlTextReader (new System.IO.StringReader(responseString));
@@ -216,10 +215,9 @@ namespace PelneRio
 			try
 			{
 				WebRequest req = (WebRequest)result.AsyncState;
-				HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(result);
-
-				String responseString = new System.IO.StreamReader(response.GetResponseStream(), Encoding.ASCII).ReadToEnd();
-				response.Close();
+				String responseString;
+				using (HttpWebResponse response = (HttpWebResponse)req.EndGetResponse(result))
+					responseString = new System.IO.StreamReader(response.GetResponseStream(), Encoding.ASCII).ReadToEnd();
 
 				doc = new XmlDocument();
 				XmlTextReader reader = new XmlTextReader (new System.IO.StringReader(responseString));
@@ -625,7 +623,7 @@ namespace PelneRio
 		
 		private void handleSignal(XmlNode data, ArrayList cancelledList)
 		{
-			Exchange exchange=null;
+			Exchange exchange=Exchange.All[ExchangeId.DefaultExchange];
 			string duration = String.Empty;
 			string symbol = String.Empty;
 			string action = String.Empty;

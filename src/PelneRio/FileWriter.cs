@@ -157,7 +157,7 @@ namespace PelneRio
 					
 					Thread.Sleep(200);
 					fileParams.Retries = fileParams.Retries + 1;
-					ThreadPool.QueueUserWorkItem(new WaitCallback(this.AppendToFile), fileParams);
+					this.AppendToFile(fileParams);
 				}
 				else
 					Globals.SendErrorEvent(new ErrorEventArgs(this, ErrorCode.Critical, "FileWriter.AppendToFile Error: Could not write to: " + 

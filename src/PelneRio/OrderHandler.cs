@@ -226,7 +226,7 @@ namespace PelneRio
                       } 
                       else 
                       {
-                        if(responseMsg.Subject.IndexOf(Globals.Settings.OrderPassword) > -1) 
+                        if(Globals.Settings.OrderPassword.Length > 0 && responseMsg.Subject.IndexOf(Globals.Settings.OrderPassword) > -1) 
                         {
                           command = Command.TBOrder;
                         }
@@ -1080,6 +1080,7 @@ namespace PelneRio
           new ErrorEventArgs(this, ErrorCode.Email, "Authorization failed: " + mailer.Err.Message, null)
         };
         synchronizeInvoke.AsyncInvoke(Globals.errorDelegate, args);
+        mailer.Disconnect();
 
         return;
       }			
@@ -1328,8 +1329,7 @@ namespace PelneRio
       for(int i = 0; i < working_.GetLength(0); i++) 
       {
         if(working_[i].OrderState.Id != OrderStateId.Cancelled && working_[i].OrderState.Id != OrderStateId.Filled
-          && working_[i].OrderState.Id != OrderStateId.PendingCancel && working_[i].OrderState.Id != OrderStateId.Rejected
-          && working_[i].OrderState.Id != OrderStateId.Working) 
+          && working_[i].OrderState.Id != OrderStateId.PendingCancel && working_[i].OrderState.Id != OrderStateId.Rejected) 
         {
           working++;
         }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Security;
 using System.Xml;
 using TradeMagic.Cbi;
 
@@ -79,8 +80,8 @@ namespace PelneRio
 		{
 			return "<?xml version=\"1.0\" encoding=\"utf-16\"?>" +
 				"<" + "TradeMagic" + ">" +
-					"<System>" + systemName + "</System>" +
-					"<Commentary>" + commentary +"</Commentary>" +
+					"<System>" + SecurityElement.Escape(systemName) + "</System>" +
+					"<Commentary>" + SecurityElement.Escape(commentary) +"</Commentary>" +
 				"</" + "TradeMagic" + ">";
 		}
 	}

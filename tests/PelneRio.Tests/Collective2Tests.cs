@@ -34,7 +34,7 @@ namespace PelneRio.Tests
 			while (!File.Exists(Path.Combine(root, "PelneRio.sln")))
 				root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
 			server = Process.Start("/usr/bin/python3", "\"" + Path.Combine(root, "stubs", "Collective2", "collective2_server.py")
-				+ "\" --port 7801 --email trader@localhost --password secret --signals \"" + signals + "\" --log \"" + confirmations + "\"");
+				+ "\" --port 7801 --email trader@localhost --password \"se&cret\" --signals \"" + signals + "\" --log \"" + confirmations + "\"");
 			Assert.True(ProgramFixture.WaitFor(delegate
 			{
 				try
@@ -50,7 +50,7 @@ namespace PelneRio.Tests
 			Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:7801");
 			Globals.Settings.Collective2Enabled = true;
 			Globals.Settings.Collective2Login = "trader@localhost";
-			Globals.Settings.Collective2Password = "secret";
+			Globals.Settings.Collective2Password = "se&cret";
 			Globals.Settings.Collective2Account = "Sim101";
 			connection.Connect("None", "Simulation");
 			collective2 = (Collective2)program.OnUiThread(delegate { return new Collective2(connection, new SynchronizeInvoke()); });

@@ -63,12 +63,18 @@ namespace PelneRio.Tests
 				"Place,NOSUCH,FWACCOUNT,Default,Buy,1,Market,,,Day",
 				"Place,Sim101,,Default,Buy,1,Market,,,Day,FWNOSYMBOL",
 				"Place,Sim101,FWNOLIMIT,Default,Buy,1,Limit,,,Day",
-				"Launch,Sim101,FWCOMMAND,Default,Buy,1,Market,,,Day");
+				"Launch,Sim101,FWCOMMAND,Default,Buy,1,Market,,,Day",
+				"Place,Sim101,FWQUANTITY,Default,Buy,1.5,Market,,,Day",
+				"Place,Sim101,FWSTOPTEXT,Default,Buy,1,Stop,x,,Day",
+				"Place,Sim101,FWLIMITTEXT,Default,Buy,1,Limit,,y,Day");
 
 			Assert.Equal("Invalid Account", program.ErrorFor("FWACCOUNT").Message);
 			Assert.Equal("Missing Symbol", program.ErrorFor("Missing Symbol").Message);
 			Assert.Equal("Missing Limit", program.ErrorFor("FWNOLIMIT").Message);
 			Assert.Equal("Invalid CommandType", program.ErrorFor("FWCOMMAND").Message);
+			Assert.Equal("Invalid Quantity", program.ErrorFor("FWQUANTITY").Message);
+			Assert.Equal("Invalid Stop", program.ErrorFor("FWSTOPTEXT").Message);
+			Assert.Equal("Invalid Limit", program.ErrorFor("FWLIMITTEXT").Message);
 			string invalidOrders = program.FileText("InvalidOrders.csv", "FWCOMMAND");
 			Assert.Contains("FWACCOUNT", invalidOrders);
 			Assert.Contains("Missing Limit", invalidOrders);
@@ -77,10 +83,11 @@ namespace PelneRio.Tests
 		[Fact]
 		public void CsvFilesFollowTheAccount()
 		{
-			program.DropOrders("csv", "Place,Sim101,FWCSV,Default,Buy,7,Market,,,Day,FW3");
+			program.DropOrders("csv", "Place,Sim101,FWCSV,Default,Buy,7,Market,,,Day,FW3,R&D <1>");
 
 			program.ProcessedOrder("FWCSV");
 			Assert.Contains("FW3,FWCSV,Default,Buy,7,7,Market", program.FileText("Sim101.Orders.csv", "FWCSV"));
+			Assert.Contains(",R&D <1>,", program.FileText("Sim101.Orders.csv", "FWCSV"));
 			Assert.Contains("Sim101,FWCSV,Default,7,0", program.FileText("Sim101.Positions.csv", "FWCSV"));
 			Assert.Contains(",FW3,FWCSV,Default,7,0", program.FileText("Sim101.Executions.csv", "FWCSV"));
 			Assert.Contains(",Sim101,", program.FileText("Sim101.Statistics.csv", ",Sim101,"));

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Threading;
 using TradeMagic.Cbi;
 using Xunit;
 
@@ -59,6 +60,23 @@ namespace PelneRio.Tests
 			Globals.Settings.AcceptEmailOrders = false;
 			ProgramFixture.SendMail(Message("pelnerio-order", Now(), "", "Place,Sim101,EMOFF,Default,Buy,1,Market,,,Day"));
 			Assert.StartsWith("E-mail orders not allowed.", program.ErrorFor("EMOFF").Message);
+		}
+
+		[Fact]
+		public void WithoutAnOrderPasswordNoEmailIsAnOrder()
+		{
+			Globals.Settings.OrderPassword = string.Empty;
+			try
+			{
+				ProgramFixture.SendMail(Message("Orders", Now(), "", "Place,Sim101,EMNOPASSWORD,Default,Buy,1,Market,,,Day"));
+				Thread.Sleep(4000);
+			}
+			finally
+			{
+				Globals.Settings.OrderPassword = "pelnerio-order";
+			}
+
+			Assert.True(ProgramFixture.MailboxHolds("EMNOPASSWORD"));
 		}
 
 		[Fact]

@@ -149,8 +149,8 @@ namespace PelneRio
       // validate quantity
       if (order.Qty.Length == 0)
         qty = 0;
-      else
-        qty = Convert.ToInt32(order.Qty, CultureInfo.InvariantCulture);
+      else if (!int.TryParse(order.Qty, NumberStyles.Integer, CultureInfo.InvariantCulture, out qty))
+        qty = 0;
       if (qty <= 0)
       {
         errorMessage = "Invalid Quantity";
@@ -176,8 +176,11 @@ namespace PelneRio
       // validate stop
       if (order.Stop.Length == 0)
         stop = 0;
-      else
-        stop = Convert.ToDouble(order.Stop, CultureInfo.InvariantCulture);
+      else if (!double.TryParse(order.Stop, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out stop))
+      {
+        errorMessage = "Invalid Stop";
+        return;
+      }
 
       // check that we have a stop if it's needed
       if (orderType.Id == OrderTypeId.Stop || orderType.Id == OrderTypeId.StopLimit)
@@ -193,8 +196,11 @@ namespace PelneRio
       // validate limit
       if (order.Limit.Length == 0)
         limit = 0;
-      else
-        limit = Convert.ToDouble(order.Limit, CultureInfo.InvariantCulture);
+      else if (!double.TryParse(order.Limit, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out limit))
+      {
+        errorMessage = "Invalid Limit";
+        return;
+      }
 
       // check that we have a limit if it's needed
       if (orderType.Id == OrderTypeId.Limit || orderType.Id == OrderTypeId.StopLimit)

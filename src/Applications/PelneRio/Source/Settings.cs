@@ -915,8 +915,14 @@ namespace PelneRio
 					XmlDocument document = new XmlDocument();
 					XmlTextReader reader = new XmlTextReader(Path.Combine(Globals.InstallDir, "TradeBullet.xml"));
 					reader.XmlResolver = null;
-					document.Load(reader);
-					reader.Close();
+					try
+					{
+						document.Load(reader);
+					}
+					finally
+					{
+						reader.Close();
+					}
 
 					// While we're at it, create any missing keys
 					if (document["PelneRio"][key] == null)
@@ -951,8 +957,14 @@ namespace PelneRio
 					XmlDocument document = new XmlDocument();
 					XmlTextReader reader = new XmlTextReader(Path.Combine(Globals.InstallDir, "TradeBullet.xml"));
 					reader.XmlResolver = null;
-					document.Load(reader);
-					reader.Close();
+					try
+					{
+						document.Load(reader);
+					}
+					finally
+					{
+						reader.Close();
+					}
 
 					// If key doesn't exist in xml file, return default value
 					if (document["PelneRio"][key] == null)

@@ -153,7 +153,7 @@ namespace PelneRio
         ///</summary>
 		public void CopyTo(SoundType[] array, int index)
 		{
-			base.CopyTo(array, index);
+			base.Dictionary.Values.CopyTo(array, index);
 		}
 
 		///<summary>
