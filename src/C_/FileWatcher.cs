@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using TradeMagic.Cbi;
 
@@ -105,9 +106,12 @@ namespace PelneRio {
 				}
 			}
 		}
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void QueueAdd(object e) {
 			WaitForChangedResult fileEvent = (WaitForChangedResult)e;
 			string destLine;
+			// the change event and the sweep may both queue a file: the first reads and deletes it
+			if (!File.Exists(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name))) return;
 
 			StreamReader destReader = null;
 			try {
@@ -138,6 +142,7 @@ namespace PelneRio {
 				}
 			}
 		}
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void QueueRead(object e) {
 			if (!Globals.Settings.AutoTrade || connection.ConnectionStatusId != ConnectionStatusId.Connected) return;
 			while (Globals.OrdersQueued.Count > 0) {

@@ -28,11 +28,13 @@ namespace PelneRio.Tests
 			tradeStation8.Stop();
 		}
 
-		private static string Alert(string option, string workspace)
+		private const string LimitOrder = "Buy 100 Shares MSFT at 25.50 Limit";
+
+		private static string Alert(string option, string order, string workspace)
 		{
-			return "Subject: TradeStation - Strategy " + option + " Order for " + workspace + "\nFrom: tradestation@localhost\nTo: orders@localhost\n\n"
+			return "From: tradestation@localhost\nTo: orders@localhost\nSubject: TradeStation - Strategy " + option + " Order for " + workspace + "\n\n"
 				+ "TradeStation - Strategy " + option + " Order\n"
-				+ "\tOrder: Buy 100 Shares MSFT at 25.50 Limit\n"
+				+ "\tOrder: " + order + "\n"
 				+ "\tAccount: \n"
 				+ "\tOccurred: " + DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture) + "\n"
 				+ "\tSignal: Trend\n"
@@ -45,7 +47,17 @@ namespace PelneRio.Tests
 		{
 			connection.Connect("None", "Simulation");
 			tradeStation8.Start();
-			ProgramFixture.SendMail("127.0.0.1", Alert("Filled", "PelneRio;A=Sim101;S=TSALERT;E=Default;"));
+			CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				ProgramFixture.SendMail("127.0.0.1", Alert("Filled", LimitOrder, "PelneRio;A=Sim101;S=TSALERT;E=Default;"));
+				program.ProcessedOrder("TSALERT");
+			}
+			finally
+			{
+				CultureInfo.DefaultThreadCurrentCulture = culture;
+			}
 
 			Order order = program.ProcessedOrder("TSALERT").Order;
 			Assert.Same(connection, order.Account.Connection);
@@ -60,8 +72,8 @@ namespace PelneRio.Tests
 		{
 			connection.Connect("None", "Simulation");
 			tradeStation8.Start();
-			ProgramFixture.SendMail("127.0.0.1", Alert("Active", "PelneRio;A=Sim101;S=TSACTIVE;E=Default;"));
-			ProgramFixture.SendMail("127.0.0.1", Alert("Filled", "PelneRio;A=Sim101;E=Default;"));
+			ProgramFixture.SendMail("127.0.0.1", Alert("Active", LimitOrder, "PelneRio;A=Sim101;S=TSACTIVE;E=Default;"));
+			ProgramFixture.SendMail("127.0.0.1", Alert("Filled", LimitOrder, "PelneRio;A=Sim101;E=Default;"));
 
 			Assert.NotNull(program.ErrorFor("TradeStation error: missing Symbol parameter in Workspace name"));
 			Assert.Null(connection.Accounts.FindByName("Sim101").Orders.FindByOrderId("TSACTIVE"));
@@ -73,11 +85,34 @@ namespace PelneRio.Tests
 		public void AlertTakenWhileNotConnectedWaitsInTheQueue()
 		{
 			tradeStation8.Start();
-			ProgramFixture.SendMail("127.0.0.1", Alert("Filled", "PelneRio;A=Sim101;S=TSQUEUED;E=Default;"));
+			tradeStation8.Stop();
+			tradeStation8.Start();
+			ProgramFixture.SendMail("127.0.0.1", Alert("Filled", LimitOrder, "PelneRio;A=Sim101;S=TSQUEUED;E=Default;"));
 
 			Order order = program.ProcessedOrder("TSQUEUED").Order;
 			Assert.NotSame(connection, order.Account.Connection);
 			Assert.Equal(OrderStateId.Working, order.OrderState.Id);
+		}
+
+		[Fact]
+		public void MarketAlertsOpenAndCloseAPositionInTheWorkspaceAccount()
+		{
+			Globals.Settings.TradeStationAccount = "Sim999";
+			try
+			{
+				connection.Connect("None", "Simulation");
+				tradeStation8.Start();
+				ProgramFixture.SendMail("127.0.0.1", Alert("Filled", "Buy 100 Shares TSMARKET at Market", "PelneRio;A=Sim101;S=TSMARKET;E=Default;"));
+				Order bought = program.ProcessedOrder("TSMARKET").Order;
+				Assert.Equal(OrderStateId.Filled, bought.OrderState.Id);
+
+				ProgramFixture.SendMail("127.0.0.1", Alert("Filled", "Sell 100 Shares TSMARKET at Market", "PelneRio;A=Sim101;S=TSMARKET;E=Default;"));
+				Assert.True(ProgramFixture.WaitFor(delegate { return bought.Account.Positions.FindBySymbol(bought.Symbol) == null; }));
+			}
+			finally
+			{
+				Globals.Settings.TradeStationAccount = "Sim101";
+			}
 		}
 
 		[Fact]

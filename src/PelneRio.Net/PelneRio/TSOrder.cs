@@ -61,7 +61,10 @@ namespace PelneRio
 				{
 					bool error = false;
 
-					Account account = connection.Accounts.FindByName(Globals.Settings.TradeStationAccount);
+					Account account = null;
+					foreach(Account key in connection.Accounts)
+						if(string.Compare(key.Name, this.account, true, CultureInfo.InvariantCulture) == 0)
+							account = key;
 					if(account == null)
 						error = true;
 
@@ -278,18 +281,21 @@ namespace PelneRio
 
 			part++; part++; part++;
 
+			// a market order ends with its order type, where other orders have their price
+			bool priced = lineParts.Length > part + 1;
 			try
 			{
-				if(lineParts[part + 1] == "STOP")
+				if(priced && lineParts[part + 1] == "STOP")
 					this.stop = Convert.ToDouble(lineParts[part], CultureInfo.InvariantCulture);
-				else if(lineParts[part + 1] == "LIMIT")
+				else if(priced && lineParts[part + 1] == "LIMIT")
 					this.limit = Convert.ToDouble(lineParts[part], CultureInfo.InvariantCulture);
 			}
 			catch
 			{
 				this.invoker.Invoke(Globals.errorDelegate, new object[] { new ErrorEventArgs(this, ErrorCode.Order, "TradeStation8 error: invalid " + lineParts[part + 1] + " value: " + lineParts[part], null)});
 			}
-			part++;
+			if(priced)
+				part++;
 
 			this.orderType = lineParts[part];
 		}
@@ -359,8 +365,8 @@ namespace PelneRio
 			sb.Append(this.actionType); sb.Append(d); // Action Type
 			sb.Append(this.qty); sb.Append(d); //Quantity
 			sb.Append(this.orderType); sb.Append(d); // Order Type
-			sb.Append(this.stop); sb.Append(d); // Stop
-			sb.Append(this.limit); sb.Append(d); // limit price
+			sb.Append(this.stop.ToString(CultureInfo.InvariantCulture)); sb.Append(d); // Stop
+			sb.Append(this.limit.ToString(CultureInfo.InvariantCulture)); sb.Append(d); // limit price
 			sb.Append("Day"); sb.Append(d); // TIF
 			sb.Append(""); sb.Append(d); // Ref
 			sb.Append(this.system); sb.Append(d); // Signal

@@ -60,7 +60,10 @@ namespace PelneRio
 			Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Omega Research\\Omega Research Platform\\General");
 
 			if(key != null)
+			{
 				this.path = (string)key.GetValue("IntialFileDir");
+				key.Close();
+			}
 
 			if(this.path != null && File.Exists(this.path + "\\" + file))
 			{
@@ -72,6 +75,7 @@ namespace PelneRio
 				}
 				catch (InvalidOperationException e)
 				{
+					dbConnection = null;
 					if(Globals.Settings.LogLevel > 1)
 						Trace.WriteLine("Error connecting to TradeStation2000i: " + e.Message);
 				}
@@ -235,8 +239,8 @@ namespace PelneRio
 			OleDbCommand command = new OleDbCommand(query);
 			command.Connection = dbConnection;
 			
-			IDataReader reader = command.ExecuteReader();
-
+			using(command)
+			using(IDataReader reader = command.ExecuteReader())
 			while (reader.Read()) 
 			{
 				TSOrder fill = new TSOrder(connection, this.synchronizeInvoke);
@@ -295,8 +299,6 @@ namespace PelneRio
 					fill.SendOrder();
 				}
 			}
-
-			reader.Close();
 		}
 	}
 }

@@ -52,6 +52,7 @@ namespace PelneRio
 		/// <returns></returns>
 		public void Start()
 		{
+			smtp.SessionIdleTimeOut = 80000;
 			smtp.Enabled = true;
 
 			this.synchronizeInvoke.AsyncInvoke(Globals.connectionDelegate, new object[] { new ConnectionEventArgs(this, "TradeStation8 service started")});
@@ -100,15 +101,21 @@ namespace PelneRio
 
 			PelneRio.Mail.Smtp.Mailer client = new PelneRio.Mail.Smtp.Mailer();
 
-			client.Connect("localhost", Globals.Settings.SmtpServerPort);
-			client.AuthLogin(Globals.Settings.SmtpServerRequiresAuthorization ? Globals.Settings.SmtpUseCustomLogon ? Globals.Settings.SmtpLogin : Globals.Settings.PopLogin : "", 
-				Globals.Settings.SmtpServerRequiresAuthorization ? Globals.Settings.SmtpUseCustomLogon ? Globals.Settings.SmtpPassword : Globals.Settings.PopPassword : "");
-			client.SendMessage(from, to, subject,	body, PelneRio.Mail.Smtp.Mailer.MailFormat.Text);
-			client.Disconnect();
-			client = null;
+			try
+			{
+				client.Connect("localhost", Globals.Settings.SmtpServerPort);
+				client.AuthLogin(Globals.Settings.SmtpServerRequiresAuthorization ? Globals.Settings.SmtpUseCustomLogon ? Globals.Settings.SmtpLogin : Globals.Settings.PopLogin : "", 
+					Globals.Settings.SmtpServerRequiresAuthorization ? Globals.Settings.SmtpUseCustomLogon ? Globals.Settings.SmtpPassword : Globals.Settings.PopPassword : "");
+				client.SendMessage(from, to, subject,	body, PelneRio.Mail.Smtp.Mailer.MailFormat.Text);
+			}
+			finally
+			{
+				client.Disconnect();
+				client = null;
 
-			smtp.Enabled = running;
-			test = false;
+				smtp.Enabled = running;
+				test = false;
+			}
 
 			return testSuccessful;
 		}
@@ -172,7 +179,7 @@ namespace PelneRio
 				}
 
 				// drop orders with the wrong order option
-				if(!(option == Globals.Settings.TradeStation8OrderOption || option == TradeStationOrderOption.Canceled))
+				if(count >= 6 && !(option == Globals.Settings.TradeStation8OrderOption || option == TradeStationOrderOption.Canceled))
 					return;
 
 				if(count >= 6)
