@@ -49,17 +49,17 @@ namespace PelneRio.Tests
 			tradeStation8.Start();
 			CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
 			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+			Order order;
 			try
 			{
 				ProgramFixture.SendMail("127.0.0.1", Alert("Filled", LimitOrder, "PelneRio;A=Sim101;S=TSALERT;E=Default;"));
-				program.ProcessedOrder("TSALERT");
+				order = program.ProcessedOrder("TSALERT").Order;
 			}
 			finally
 			{
 				CultureInfo.DefaultThreadCurrentCulture = culture;
 			}
 
-			Order order = program.ProcessedOrder("TSALERT").Order;
 			Assert.Same(connection, order.Account.Connection);
 			Assert.Equal(OrderTypeId.Limit, order.OrderType.Id);
 			Assert.Equal(100, order.Quantity);

@@ -15,6 +15,8 @@ namespace PelneRio
 		private SynchronizeInvoke synchronizeInvoke;
 	
 		private SMTP_Server smtp = new SMTP_Server();
+		// milliseconds a session may last; Stop cuts it short, Start restores it
+		private const int sessionIdleTimeOut = 80000;
 		
 		private bool test = false;
 		private int testMessageLenght = 0;
@@ -41,7 +43,7 @@ namespace PelneRio
 			smtp.MaxBadCommands = 8;
 			smtp.MaxMessageSize = 1000000;
 			smtp.MaxRecipients = 100;
-			smtp.SessionIdleTimeOut = 80000;
+			smtp.SessionIdleTimeOut = sessionIdleTimeOut;
 			// Assign Events
 			smtp.StoreMessage += new NewMailEventHandler(smtp_StoreMessage);
 		}
@@ -52,7 +54,7 @@ namespace PelneRio
 		/// <returns></returns>
 		public void Start()
 		{
-			smtp.SessionIdleTimeOut = 80000;
+			smtp.SessionIdleTimeOut = sessionIdleTimeOut;
 			smtp.Enabled = true;
 
 			this.synchronizeInvoke.AsyncInvoke(Globals.connectionDelegate, new object[] { new ConnectionEventArgs(this, "TradeStation8 service started")});
