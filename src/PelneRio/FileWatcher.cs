@@ -109,15 +109,15 @@ namespace PelneRio {
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void QueueAdd(object e) {
 			WaitForChangedResult fileEvent = (WaitForChangedResult)e;
-			string destLine;
+			string line;
 			// the change event and the sweep may both queue a file: the first reads and deletes it
 			if (!File.Exists(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name))) return;
 
-			StreamReader destReader = null;
+			StreamReader reader = null;
 			try {
-				destReader = new StreamReader(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
-				while ((destLine = destReader.ReadLine()) != null) {
-					OrderParser o = new OrderParser(destLine);
+				reader = new StreamReader(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
+				while ((line = reader.ReadLine()) != null) {
+					OrderParser o = new OrderParser(line);
 					if (Globals.Settings.LogLevel > 1)
 						Trace.WriteLine("Processing new file order: " + o.ToString());
 					Globals.OrdersQueued.Enqueue(o);
@@ -128,8 +128,8 @@ namespace PelneRio {
 				object[] eventArgs = {new ErrorEventArgs(this, ErrorCode.Critical, "FileWatcher.Start error: " + ex.Message + "\n\nThe file " + fileEvent.Name + " will not be processed", null)};
 				synchronizeInvoke.AsyncInvoke(Globals.errorDelegate, eventArgs);
 			} finally {
-				if (destReader != null) {
-					destReader.Close();
+				if (reader != null) {
+					reader.Close();
 					try {
 						File.Delete(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
 					} catch(Exception ex) {

@@ -518,11 +518,11 @@ namespace PelneRio
           // check to see if dialog or email confirmations //
           if(Globals.Settings.OrderConfirmationsDialog) 
           {
-            DialogResult init = MessageBox.Show("Send " + e.Order + " ?", "Confirm Order",
+            DialogResult answer = MessageBox.Show("Send " + e.Order + " ?", "Confirm Order",
               MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
             // check if user requests order to be sent //
-            if(init == DialogResult.Yes) 
+            if(answer == DialogResult.Yes) 
             {
               SendOrder(e.Order);
             } 
@@ -1324,12 +1324,12 @@ namespace PelneRio
       text.Append(Convert.ToChar(" ", CultureInfo.CurrentCulture), 30-"Positions:".Length);
       text.Append(e.Account.Positions.Count.ToString(CultureInfo.CurrentCulture) + CRLF);
 
-      Order[] working_ = new Order[e.Account.Orders.Count];
-      e.Account.Orders.CopyTo(working_, 0);
-      for(int i = 0; i < working_.GetLength(0); i++) 
+      Order[] orders = new Order[e.Account.Orders.Count];
+      e.Account.Orders.CopyTo(orders, 0);
+      for(int i = 0; i < orders.GetLength(0); i++) 
       {
-        if(working_[i].OrderState.Id != OrderStateId.Cancelled && working_[i].OrderState.Id != OrderStateId.Filled
-          && working_[i].OrderState.Id != OrderStateId.PendingCancel && working_[i].OrderState.Id != OrderStateId.Rejected) 
+        if(orders[i].OrderState.Id != OrderStateId.Cancelled && orders[i].OrderState.Id != OrderStateId.Filled
+          && orders[i].OrderState.Id != OrderStateId.PendingCancel && orders[i].OrderState.Id != OrderStateId.Rejected) 
         {
           working++;
         }

@@ -37,14 +37,14 @@ namespace PelneRio
       token = "TB" + Globals.Tokenizer.Next(1000000).ToString(CultureInfo.InvariantCulture);
       timeStamp = DateTime.Now;
 
-      string[] lines = line.Split(Convert.ToChar(",", CultureInfo.InvariantCulture));
+      string[] fields = line.Split(Convert.ToChar(",", CultureInfo.InvariantCulture));
 
       // scan fields for keywords and properties
-      int k = 0;
-      foreach (string field in lines)
+      int fieldNumber = 0;
+      foreach (string field in fields)
       {
-        k++;
-        switch (k)
+        fieldNumber++;
+        switch (fieldNumber)
         {
           case 1:
             commandType = field.Trim().ToUpper(CultureInfo.InvariantCulture);
@@ -254,30 +254,30 @@ namespace PelneRio
         return string.Empty;
 
       // pretty string format
-      string comma = " ";
+      string separator = " ";
       global::System.Text.StringBuilder line = new global::System.Text.StringBuilder(14);
-      line.Append("TB Order " + token + comma);
-      line.Append(account + comma);
-      line.Append(commandType + comma);
-      line.Append(actionType + comma);
-      line.Append(qty + comma);
-      line.Append(symbol + comma);
+      line.Append("TB Order " + token + separator);
+      line.Append(account + separator);
+      line.Append(commandType + separator);
+      line.Append(actionType + separator);
+      line.Append(qty + separator);
+      line.Append(symbol + separator);
 
       if (exchange != "DEFAULT")
-        line.Append(exchange + comma);
+        line.Append(exchange + separator);
       else
-        line.Append(comma);
+        line.Append(separator);
 
-      line.Append(orderType + comma);
+      line.Append(orderType + separator);
 
       if (orderType == "STOP")
-        line.Append(stop + comma);
+        line.Append(stop + separator);
       else if (orderType == "LIMIT")
-        line.Append(limit + comma);
+        line.Append(limit + separator);
       else if (orderType == "STOP LIMIT")
       {
-        line.Append(stop + comma);
-        line.Append(limit + comma);
+        line.Append(stop + separator);
+        line.Append(limit + separator);
       }
 
       line.Append(timeInForce);
@@ -287,10 +287,10 @@ namespace PelneRio
         line.Append(",  OrderId: " + orderId);
 
       if (system.Length > 0)
-        line.Append(",  System: " + system + comma);
+        line.Append(",  System: " + system + separator);
 
       if (oca.Length > 0)
-        line.Append(",  OCA: " + oca + comma);
+        line.Append(",  OCA: " + oca + separator);
 
       return line.ToString();
     }

@@ -408,29 +408,29 @@ namespace PelneRio
         return string.Empty;
 
       // kick out a pretty string view
-      string comma = " ";
+      string separator = " ";
       global::System.Text.StringBuilder line = new global::System.Text.StringBuilder(13);
 
       try
       {
-        line.Append(account.Name + comma);
-        line.Append(commandType.Name + comma);
-        line.Append(actionType.Name.ToUpper(CultureInfo.CurrentCulture) + comma);
-        line.Append(qty.ToString(CultureInfo.CurrentCulture) + comma);
+        line.Append(account.Name + separator);
+        line.Append(commandType.Name + separator);
+        line.Append(actionType.Name.ToUpper(CultureInfo.CurrentCulture) + separator);
+        line.Append(qty.ToString(CultureInfo.CurrentCulture) + separator);
         line.Append(symbol.FullName.ToUpper(CultureInfo.CurrentCulture));
 
         if (exchange.Id != ExchangeId.DefaultExchange)
-          line.Append(" on " + exchange.Name + comma);
+          line.Append(" on " + exchange.Name + separator);
         else
-          line.Append(comma);
+          line.Append(separator);
 
-        line.Append(orderType.Name + comma);
+        line.Append(orderType.Name + separator);
 
         if (orderType.Id == OrderTypeId.Stop || orderType.Id == OrderTypeId.StopLimit)
-          line.Append(stop.ToString(CultureInfo.CurrentCulture) + comma);
+          line.Append(stop.ToString(CultureInfo.CurrentCulture) + separator);
 
         if (orderType.Id == OrderTypeId.Limit || orderType.Id == OrderTypeId.StopLimit)
-          line.Append(limit.ToString(CultureInfo.CurrentCulture) + comma);
+          line.Append(limit.ToString(CultureInfo.CurrentCulture) + separator);
 
         line.Append(timeInForce.Name);
       }
@@ -443,10 +443,10 @@ namespace PelneRio
       {
         // include extra fields only if used in command line
         if (oca.Length > 0)
-          line.Append(",  OCA: " + oca + comma);
+          line.Append(",  OCA: " + oca + separator);
 
         if (system.Length > 0)
-          line.Append(",  System: " + system + comma);
+          line.Append(",  System: " + system + separator);
 
         if (orderId.Length > 0)
           line.Append(",  OrderId: " + orderId);

@@ -357,19 +357,19 @@ namespace PelneRio
 		public string OrderString()
 		{			
 			StringBuilder sb = new StringBuilder(200);
-			string d = ",";
-			sb.Append("Place"); sb.Append(d); // Action
-			sb.Append(this.account); sb.Append(d); // Account
-			sb.Append(this.symbol); sb.Append(d); // Symbol
-			sb.Append(this.exchange); sb.Append(d); // Exchange
-			sb.Append(this.actionType); sb.Append(d); // Action Type
-			sb.Append(this.qty); sb.Append(d); //Quantity
-			sb.Append(this.orderType); sb.Append(d); // Order Type
-			sb.Append(this.stop.ToString(CultureInfo.InvariantCulture)); sb.Append(d); // Stop
-			sb.Append(this.limit.ToString(CultureInfo.InvariantCulture)); sb.Append(d); // limit price
-			sb.Append("Day"); sb.Append(d); // TIF
-			sb.Append(""); sb.Append(d); // Ref
-			sb.Append(this.system); sb.Append(d); // Signal
+			string delimiter = ",";
+			sb.Append("Place"); sb.Append(delimiter); // Action
+			sb.Append(this.account); sb.Append(delimiter); // Account
+			sb.Append(this.symbol); sb.Append(delimiter); // Symbol
+			sb.Append(this.exchange); sb.Append(delimiter); // Exchange
+			sb.Append(this.actionType); sb.Append(delimiter); // Action Type
+			sb.Append(this.qty); sb.Append(delimiter); //Quantity
+			sb.Append(this.orderType); sb.Append(delimiter); // Order Type
+			sb.Append(this.stop.ToString(CultureInfo.InvariantCulture)); sb.Append(delimiter); // Stop
+			sb.Append(this.limit.ToString(CultureInfo.InvariantCulture)); sb.Append(delimiter); // limit price
+			sb.Append("Day"); sb.Append(delimiter); // TIF
+			sb.Append(""); sb.Append(delimiter); // Ref
+			sb.Append(this.system); sb.Append(delimiter); // Signal
 			sb.Append(""); // Date
 			return sb.ToString();
 		}
