@@ -568,8 +568,7 @@ namespace PelneRio
 						            break;
 						            
 						            case "pollinterval":
-						            		int interval = 0;
-						            		interval = Convert.ToInt32(subNode.InnerText, CultureInfo.InvariantCulture);
+						            		int interval = Convert.ToInt32(subNode.InnerText, CultureInfo.InvariantCulture);
 						            		if (interval > 299)
 						            			this.pollInterval = interval;
 						            break;

@@ -296,10 +296,8 @@ namespace PelneRio
                           // try parsing the body //
                           try 
                           {
-                            double orderAge = 0;
-
                             // get order age in minutes  //
-                            orderAge = Math.Round(DateTime.Now.Subtract(responseMsg.Date).TotalMinutes + 1, 0);
+                            double orderAge = Math.Round(DateTime.Now.Subtract(responseMsg.Date).TotalMinutes + 1, 0);
 
                             // create common string from responseMsg body replacing \r\n - or newline 
                             // characters with \n encapsulating \r\n characters

@@ -51,9 +51,7 @@ namespace PelneRio
       }
 
       // filter-out orders from the past
-      DateTime now = DateTime.Now;
-      TimeSpan age;
-      age = now.Subtract(order.TimeStamp);
+      TimeSpan age = DateTime.Now.Subtract(order.TimeStamp);
       double minutes = Math.Round(age.TotalMinutes + 1, 0);
       if (Globals.Settings.IgnoreOldOrders == true && minutes > Globals.Settings.IgnoreInterval)
       {
