@@ -1,16 +1,3 @@
-using System.Security;
-using System.Security.Permissions;
-using System.Security.Principal;
-using System.Data.SqlClient;
-using System.IO;
-using System.Xml.XPath;
-using System.Timers;
-using System.Windows.Forms;
-using TradeMagic.Cbi;
-using TradeMagic;
-using Order = TradeMagic.Cbi.Order;
-
-
 namespace PelneRio
 {
     #region OrderSource

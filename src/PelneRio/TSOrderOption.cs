@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using Order = TradeMagic.Cbi.Order;
-
 namespace PelneRio
 {
 		public enum TSOrderOption 
