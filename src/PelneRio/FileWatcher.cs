@@ -109,13 +109,14 @@ namespace PelneRio {
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void QueueAdd(object e) {
 			WaitForChangedResult fileEvent = (WaitForChangedResult)e;
+			string filePath = System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name);
 			string line;
 			// the change event and the sweep may both queue a file: the first reads and deletes it
-			if (!File.Exists(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name))) return;
+			if (!File.Exists(filePath)) return;
 
 			StreamReader reader = null;
 			try {
-				reader = new StreamReader(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
+				reader = new StreamReader(filePath);
 				while ((line = reader.ReadLine()) != null) {
 					OrderParser o = new OrderParser(line);
 					if (Globals.Settings.LogLevel > 1)
@@ -131,7 +132,7 @@ namespace PelneRio {
 				if (reader != null) {
 					reader.Close();
 					try {
-						File.Delete(System.IO.Path.Combine(Globals.Settings.FileWatcherPath, fileEvent.Name));
+						File.Delete(filePath);
 					} catch(Exception ex) {
 						object[] eventArgs = {new ErrorEventArgs(this, ErrorCode.Critical, "File deletion error: " + ex.Message, null)};
 						synchronizeInvoke.AsyncInvoke(Globals.errorDelegate, eventArgs);
